@@ -26,7 +26,7 @@ namespace Jalrobex.FilterWheels.IFW.Simulator
         public string Port => "/dev/" + name;
         public IFW_Model Model { get; }
         public string Firmware { get; }
-        public string SerialNumber { get; set; } = "1001";
+        public string SerialNumber { get; } = "1001";
         /// <summary>The letter of the wheel fitted now; fitting another is done by setting it.</summary>
         public char WheelID { get; set; }
         /// <summary>Set from outside to turn the wheel by hand.</summary>
