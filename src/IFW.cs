@@ -70,8 +70,12 @@ namespace Jalrobex.FilterWheels.IFW
             finally
             {
                 // The timer is one-shot (AutoReset = false) and re-armed here even after an
-                // exception, so ticks never overlap and polling survives a failed read.
-                ConnectionTimer.Start();
+                // exception, so ticks never overlap and polling survives a failed read. Once
+                // disconnected it is left stopped; Connect starts it again.
+                if(Connected)
+                {
+                    ConnectionTimer.Start();
+                }
             }
         }
 
@@ -439,7 +443,8 @@ namespace Jalrobex.FilterWheels.IFW
 
                 // The version is expected as the second space-separated word; a missing word
                 // throws and is caught below, a word that does not parse leaves the old value.
-                if (double.TryParse(result.Split(' ')[1].Trim(), out double version))
+                // The wheel writes a dot whatever the PC's culture, so it is read invariantly.
+                if (double.TryParse(result.Split(' ')[1].Trim(), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out double version))
                 {
                     FirmwareVersion = version;
                 }
@@ -907,6 +912,7 @@ namespace Jalrobex.FilterWheels.IFW
 
                     }
                     Port = null;
+                    ConnectionTimer.Dispose();
                 }
                 Disposed = true;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Threading;
 using Jalrobex.FilterWheels.IFW.Simulator;
@@ -16,16 +17,21 @@ namespace Jalrobex.FilterWheels.IFW.Tests
             return new WheelSimulator("ttyIFWTest" + Interlocked.Increment(ref next), model, wheelID, firmware);
         }
 
+        /// <summary>On a PC whose culture writes a decimal comma, as the other tests run in the invariant one.</summary>
         [Fact]
         public void ConnectIdentifiesTheWheel()
         {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             using (WheelSimulator wheel = Attach(IFW_Model.IFW3, 'A', "3.10"))
             using (IFW ifw = new IFW(wheel.Port))
             {
                 wheel.CurrentFilter = 4;
                 ifw.Connect();
+                CultureInfo.CurrentCulture = culture;
 
                 Assert.True(ifw.Connected);
+                Assert.Equal(3.1, ifw.FirmwareVersion);
                 Assert.Equal(IFW_Model.IFW3, ifw.Model);
                 Assert.Equal('A', ifw.WheelID);
                 Assert.Equal(wheel.SerialNumber, ifw.SerialNumber);
