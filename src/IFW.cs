@@ -628,8 +628,8 @@ namespace Jalrobex.FilterWheels.IFW
             AssertOffsetInRange(CCW);
 
             // Both offsets are sent as two digits. Example: 5 and 12 give "WC0512".
-            string modCW = CW.ToString().PadLeft(2, char.Parse("0"));
-            string modCCW = CCW.ToString().PadLeft(2, char.Parse("0"));
+            string modCW = CW.ToString().PadLeft(2, '0');
+            string modCCW = CCW.ToString().PadLeft(2, '0');
             string command = string.Format(Commands.CenterWheel, modCW, modCCW);
             string result = WriteOut(command, TIMEOUT);
 
@@ -749,7 +749,7 @@ namespace Jalrobex.FilterWheels.IFW
                 }
                 // Each name is space-padded to exactly 8 characters, matching the fixed fields
                 // LoadFilterNames reads back.
-                cmd += Name.PadRight(8, char.Parse(" "));
+                cmd += Name.PadRight(8, ' ');
             }
 
             if(cmd.Length != FilterCount(ID, model) * 8)
