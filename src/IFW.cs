@@ -378,7 +378,7 @@ namespace Jalrobex.FilterWheels.IFW
                 if((!IsOffsetValid(CWCenteringOffset) || !IsOffsetValid(CCWCenteringOffset)) && !SetCentering)
                 { 
                     SetCentering = true;
-                    SetCenteringOffsets(12, 12);               
+                    SetCenteringOffsets(DefaultCWCenteringOffset, DefaultCCWCenteringOffset);
                 }
             }
             else
