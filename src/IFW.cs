@@ -496,10 +496,7 @@ namespace Jalrobex.FilterWheels.IFW
 
             for(int i = 0; i < NumberOfFilters; i++)
             {
-                string name = result.Substring(i * 8, 8);
-                name = name.Trim();
-
-                Names.Add(name);
+                Names.Add(result.Substring(i * 8, 8).Trim());
             }
 
             this.Names = Names.ToArray();
